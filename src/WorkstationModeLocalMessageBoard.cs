@@ -505,7 +505,7 @@ namespace Sage.Messaging.Service
 					if (Wtsapi32.WTSEnumerateSessions(System.IntPtr.Zero, 0/*Reserved*/, 1/*Version*/, ref sessionInfos, ref sessionInfoCount))
 					{
 						// Enumerate WtsSessionInfo structure results
-						int sessionInfoIndex = (int)sessionInfos;
+						long sessionInfoIndex = (long)sessionInfos;
 						for (int i = 0; i < sessionInfoCount; ++i)
 						{
 							WtsSessionInfo oneSessionInfo = (WtsSessionInfo)Marshal.PtrToStructure((System.IntPtr)sessionInfoIndex, typeof(WtsSessionInfo));

@@ -148,7 +148,7 @@ namespace Sage.Messaging.Service
 		/// <summary>
 		/// Extracts the LS1 message from the NetworkBroadcastRequest message.
 		/// </summary>
-		private static String ExtractPayloadFromFromNetworkBroadcastRequestMessage( String messageTypeDescriptorAsXml, ref String userName, ref String sessionId )
+		internal static String ExtractPayloadFromFromNetworkBroadcastRequestMessage( String messageTypeDescriptorAsXml, ref String userName, ref String sessionId )
 		{
 			MessageTypeDescriptorReader mtdReader = new MessageTypeDescriptorReader( messageTypeDescriptorAsXml );
 			MessageTypeDescriptorReader networkBroadcastRequestReader = new MessageTypeDescriptorReader( mtdReader.ExtendedXml );
