@@ -58,57 +58,62 @@ namespace Sage.Messaging
 		private readonly RoutingCatalogTargetCollection _targets = new RoutingCatalogTargetCollection();
 	}
 
-	public class RoutingCatalogTargetCollection
+	/// <summary>
+	/// The entries of a catalog, found and removed by their ids.
+	/// </summary>
+	public class RoutingCatalogCollection<T>
 	{
-		public IRoutingCatalogTarget Find( String targetId )
+		protected RoutingCatalogCollection( Func<T, String> idOf )
 		{
-			return _targets.Find( target => target.TargetId == targetId );
+			_idOf = idOf;
 		}
 
-		public void Add( IRoutingCatalogTarget target )
+		public T Find( String id )
 		{
-			_targets.Add( target );
+			return _entries.Find( entry => _idOf( entry ) == id );
 		}
 
-		public void Remove( String targetId )
+		public void Add( T entry )
 		{
-			_targets.RemoveAll( target => target.TargetId == targetId );
+			_entries.Add( entry );
+		}
+
+		public void Remove( String id )
+		{
+			_entries.RemoveAll( entry => _idOf( entry ) == id );
 		}
 
 		public int Count
 		{
 			get
 			{
-				return _targets.Count;
+				return _entries.Count;
 			}
 		}
 
-		internal IRoutingCatalogTarget[] ToArray()
+		internal T[] ToArray()
 		{
-			return _targets.ToArray();
+			return _entries.ToArray();
 		}
 
-		private readonly List<IRoutingCatalogTarget> _targets = new List<IRoutingCatalogTarget>();
+		private readonly Func<T, String> _idOf;
+		private readonly List<T> _entries = new List<T>();
 	}
 
-	public class RoutingCatalogMessageCollection
+	public class RoutingCatalogTargetCollection : RoutingCatalogCollection<IRoutingCatalogTarget>
 	{
-		public IRoutingCatalogMessage Find( String messageId )
+		public RoutingCatalogTargetCollection()
+			: base( target => target.TargetId )
 		{
-			return _messages.Find( message => message.MessageId == messageId );
 		}
+	}
 
-		public void Add( IRoutingCatalogMessage message )
+	public class RoutingCatalogMessageCollection : RoutingCatalogCollection<IRoutingCatalogMessage>
+	{
+		public RoutingCatalogMessageCollection()
+			: base( message => message.MessageId )
 		{
-			_messages.Add( message );
 		}
-
-		public void Remove( String messageId )
-		{
-			_messages.RemoveAll( message => message.MessageId == messageId );
-		}
-
-		private readonly List<IRoutingCatalogMessage> _messages = new List<IRoutingCatalogMessage>();
 	}
 
 	internal class RoutingCatalog : IRoutingCatalog
