@@ -135,7 +135,7 @@ namespace Sage.Messaging
 		public MessageResponseCollection( String xml )
 		{
 			XElement root = XElement.Parse( xml );
-			foreach( XElement response in ( root.Name == CollectionElementName ) ? root.Elements() : new XElement[] { root } )
+			foreach( XElement response in ( root.Name == MessageResponse.CollectionName ) ? root.Elements() : new XElement[] { root } )
 			{
 				_responses.Add( MessageResponse.FromXml( response ) );
 			}
@@ -155,7 +155,7 @@ namespace Sage.Messaging
 		{
 			get
 			{
-				XElement root = new XElement( CollectionElementName );
+				XElement root = new XElement( MessageResponse.CollectionName );
 				foreach( IMessageResponse response in _responses )
 				{
 					root.Add( XElement.Parse( response.Xml ) );
@@ -164,7 +164,6 @@ namespace Sage.Messaging
 			}
 		}
 
-		private static readonly XName CollectionElementName = MessageResponse.CollectionName;
 		private readonly List<IMessageResponse> _responses = new List<IMessageResponse>();
 	}
 }
