@@ -35,8 +35,14 @@ namespace Sage.Messaging.Service
 		{
 			set
 			{
-				_realPostMessageReturn.MessageResponse = value;
-				_messageBoardProxyBase.UnregisterPostMessageReturnProxy( this );
+				try
+				{
+					_realPostMessageReturn.MessageResponse = value;
+				}
+				finally
+				{
+					_messageBoardProxyBase.UnregisterPostMessageReturnProxy( this );
+				}
 			}
 		}
 

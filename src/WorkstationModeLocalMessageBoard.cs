@@ -293,17 +293,22 @@ namespace Sage.Messaging.Service
 			}
 			else if (IsTargetCacheMessage(reader))
 			{
+				string xml;
 				VerboseTrace.WriteLine(this, "Locking InternalMessageBoard.RoutingCatalog");
 				this._routingCatalogLock.AcquireWriterLock(Timeout.Infinite);
 				try
 				{
 					VerboseTrace.WriteLine(this, "Locked InternalMessageBoard.RoutingCatalog");
-					HandleTargetCacheMessage(reader);
+					xml = HandleTargetCacheMessage(reader);
 				}
 				finally
 				{
 					this._routingCatalogLock.ReleaseWriterLock();
 					VerboseTrace.WriteLine(this, "Unlocked InternalMessageBoard.RoutingCatalog");
+				}
+				if (messageResponseSink != null)
+				{
+					messageResponseSink.MessageResponse = xml;
 				}
 			}
 			else
