@@ -17,7 +17,7 @@ namespace Sage.Messaging.Service
 
 		protected static bool IsTerminalServicesSessionMessage(MessageTypeDescriptorReader reader)
 		{
-			return reader.MessageId == "__ServiceHost.MessageId.TERMINAL_SERVICES_SESSION";
+			return reader.MessageId == SharedConstants.TerminalServicesSessionMessageId;
 		}
 
 		protected static bool IsNetworkBroadcastMessage(MessageTypeDescriptorReader reader)
@@ -27,7 +27,7 @@ namespace Sage.Messaging.Service
 
 		private static bool IsTargetCacheMessage(MessageTypeDescriptorReader reader)
 		{
-			return reader.MessageId == "__ServiceHost.MessageId.TARGET_CACHE";
+			return reader.MessageId == SharedConstants.TargetCacheMessageId;
 		}
 
 		public WorkstationModeLocalMessageBoard()
@@ -104,18 +104,18 @@ namespace Sage.Messaging.Service
 		private string HandleTargetCacheMessage(MessageTypeDescriptorReader reader)
 		{
 			string xml = string.Empty;
-			string operationType = reader["__ServiceHost.ParamName.OperationType"];
-			string targetMessageId = reader["__ServiceHost.ParamName.TargetMsgId"];
-			string targetId = reader["__ServiceHost.ParamName.TargetId"];
-			string url = reader["__ServiceHost.ParamName.Url"];
+			string operationType = reader[SharedConstants.TargetCacheOperationTypeParamName];
+			string targetMessageId = reader[SharedConstants.TargetMsgIdParamName];
+			string targetId = reader[SharedConstants.TargetIdParamName];
+			string url = reader[SharedConstants.UrlParamName];
 			IRoutingCatalog routingCatalog = this.InternalMessageBoard.RoutingCatalog;
 			IMessageResponse response;
 
 			switch (operationType)
 			{
-			case "__ServiceHost.ParamValue.OperationType.AddRunningTarget":
+			case SharedConstants.AddTargetCacheOperationTypeParamValue:
 
-				string qualifiedTypeName = reader["__ServiceHost.ParamName.QualifiedTypeName"];
+				string qualifiedTypeName = reader[SharedConstants.QualifiedTypeNameParamName];
 
 				IRoutingCatalogMessage catalogMessage = routingCatalog.RoutingCatalogMessages.Find(targetMessageId);
 
@@ -148,7 +148,7 @@ namespace Sage.Messaging.Service
 				break;
 
 
-			case "__ServiceHost.ParamValue.OperationType.RemoveRunningTarget":
+			case SharedConstants.RemoveTargetCacheOperationTypeParamValue:
 				IRoutingCatalogMessage catalogMessageForRemovalOfTarget = routingCatalog.RoutingCatalogMessages.Find(targetMessageId);
 				if (catalogMessageForRemovalOfTarget != null)
 				{
@@ -194,8 +194,8 @@ namespace Sage.Messaging.Service
 					if (this._messageBoardsByTerminalServicesSessionKey.Count > 0)
 					{
 						// Obtain session key and broadcast to all terminal services sessions using a local message board
-						string userName = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionUserName"];
-						string sessionLogonId = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionId"];
+						string userName = reader[SharedConstants.OriginatorTerminalServicesSessionUserNameParamName];
+						string sessionLogonId = reader[SharedConstants.OriginatorTerminalServicesSessionIdParamName];
 						string terminalServicesSessionsMessageResponses = (this as IBrodcastToLocalTerminalServicesMessageBoards).SendLocalBroadcastMessage
 							(
 								userName,
@@ -276,8 +276,8 @@ namespace Sage.Messaging.Service
 					if (this._messageBoardsByTerminalServicesSessionKey.Count > 0)
 					{
 						// Obtain session key and broadcast to all terminal services sessions using a local message board
-						string userName = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionUserName"];
-						string sessionLogonId = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionId"];
+						string userName = reader[SharedConstants.OriginatorTerminalServicesSessionUserNameParamName];
+						string sessionLogonId = reader[SharedConstants.OriginatorTerminalServicesSessionIdParamName];
 						(this as IBrodcastToLocalTerminalServicesMessageBoards).PostLocalBroadcastMessage
 						(
 							userName,
@@ -442,8 +442,8 @@ namespace Sage.Messaging.Service
 
 		private IMessageChannel MessageChannelForTerminalServicesSessionMessage(MessageTypeDescriptorReader reader)
 		{
-			string userName = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionUserName"];
-			string sessionLogonId = reader["__ServiceHost.ParamName.OriginatorTerminalServicesSessionId"];
+			string userName = reader[SharedConstants.OriginatorTerminalServicesSessionUserNameParamName];
+			string sessionLogonId = reader[SharedConstants.OriginatorTerminalServicesSessionIdParamName];
 
 			IMessageChannel messageBoard = null;
 			lock (this._messageBoardsByTerminalServicesSessionKey.SyncRoot)
