@@ -52,7 +52,7 @@ namespace Sage.Messaging.Service
 			{
 				TerminalServicesSessionKey originatorKey = new TerminalServicesSessionKey(userName, sessionId);
 				VerboseTrace.WriteLine(this, "Begin Terminal Services session message board broadcasting message from:  {0}", originatorKey.ToString());
-				foreach (System.Collections.DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
+				foreach (DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
 				{
 					VerboseTrace.WriteLine(this, "Broadcast candidate:  {0}", entry.Key.ToString());
 					if (entry.Key.Equals(originatorKey))
@@ -69,7 +69,7 @@ namespace Sage.Messaging.Service
 						}
 						else
 						{
-							messageResponses.Add(MessageResponse.Create((entry.Key as WorkstationModeLocalMessageBoard.TerminalServicesSessionKey).ToString(), sessionMessageResponses));
+							messageResponses.Add(MessageResponse.Create(entry.Key.ToString(), sessionMessageResponses));
 						}
 					}
 				}
@@ -84,7 +84,7 @@ namespace Sage.Messaging.Service
 			{
 				TerminalServicesSessionKey originatorKey = new TerminalServicesSessionKey(userName, sessionId);
 				VerboseTrace.WriteLine(this, "Begin Terminal Services session message board broadcasting message from:  {0}", originatorKey.ToString());
-				foreach (System.Collections.DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
+				foreach (DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
 				{
 					VerboseTrace.WriteLine(this, "Broadcast candidate:  {0}", entry.Key.ToString());
 					if (entry.Key.Equals(originatorKey))
@@ -103,7 +103,6 @@ namespace Sage.Messaging.Service
 
 		private string HandleTargetCacheMessage(MessageTypeDescriptorReader reader)
 		{
-			string xml = string.Empty;
 			string operationType = reader[SharedConstants.TargetCacheOperationTypeParamName];
 			string targetMessageId = reader[SharedConstants.TargetMsgIdParamName];
 			string targetId = reader[SharedConstants.TargetIdParamName];
@@ -169,8 +168,7 @@ namespace Sage.Messaging.Service
 				(response as ErrorResponse).Message = message;
 				break;
 			}
-			xml = response.Xml;
-			return xml;
+			return response.Xml;
 		}
 
 		private readonly ReaderWriterLock _routingCatalogLock = new ReaderWriterLock();
@@ -338,8 +336,8 @@ namespace Sage.Messaging.Service
 					if (this._terminalServicesSessionSyncTimer == null)
 					{
 						VerboseTrace.WriteLine(this, "Starting Terminal Services session sync timer");
-						this._terminalServicesSessionSyncTimer = new System.Threading.Timer(
-							new System.Threading.TimerCallback(this.SyncTerminalServicesSessionMessageBoards), null, 
+						this._terminalServicesSessionSyncTimer = new Timer(
+							new TimerCallback(this.SyncTerminalServicesSessionMessageBoards), null, 
 							_timerIntervalAsMilliseconds, _timerIntervalAsMilliseconds);
 					}
 					this.QueueUpWaitForTerminalServicesSystemEvent();
@@ -397,7 +395,7 @@ namespace Sage.Messaging.Service
 				bool isEqual = false;
 				if (obj != null)
 				{
-					isEqual = (this.ToString() == ((WorkstationModeLocalMessageBoard.TerminalServicesSessionKey)obj).ToString());
+					isEqual = (this.ToString() == ((TerminalServicesSessionKey)obj).ToString());
 				}
 				return isEqual;
 			}
@@ -407,11 +405,11 @@ namespace Sage.Messaging.Service
 				get
 				{
 					bool isTerminalServicesSessionValid = false;
-					IntPtr resultPtr = System.IntPtr.Zero;
+					IntPtr resultPtr = IntPtr.Zero;
 					int bytesReturned = 0;
 					string userName = string.Empty;
 
-					if (Wtsapi32.WTSQuerySessionInformation(System.IntPtr.Zero,
+					if (Wtsapi32.WTSQuerySessionInformation(IntPtr.Zero,
 															Convert.ToUInt32(this._sessionId, 10),
 															WtsInfoClass.WTSUserName,
 															ref resultPtr,
@@ -420,7 +418,7 @@ namespace Sage.Messaging.Service
 						userName = Marshal.PtrToStringAuto(resultPtr);
 
 						Wtsapi32.WTSFreeMemory(resultPtr);
-						resultPtr = System.IntPtr.Zero;
+						resultPtr = IntPtr.Zero;
 
 						if (userName == this._userName)
 						{
@@ -438,7 +436,7 @@ namespace Sage.Messaging.Service
 
 		// Used to poll for Terminal Services sessions that are no longer valid;  clean up message boards accordingly
 		private const long _timerIntervalAsMilliseconds = 60000;
-		private System.Threading.Timer _terminalServicesSessionSyncTimer = null;
+		private Timer _terminalServicesSessionSyncTimer = null;
 
 		private IMessageChannel MessageChannelForTerminalServicesSessionMessage(MessageTypeDescriptorReader reader)
 		{
@@ -481,11 +479,11 @@ namespace Sage.Messaging.Service
 			{
 				VerboseTrace.WriteLine(this, "Searching for Terminal Services sessions which are no longer valid");
 				ArrayList purgeCandidates = null;
-				foreach (System.Collections.DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
+				foreach (DictionaryEntry entry in this._messageBoardsByTerminalServicesSessionKey)
 				{
-					if ((entry.Key as WorkstationModeLocalMessageBoard.TerminalServicesSessionKey).IsSessionValid == false)
+					if ((entry.Key as TerminalServicesSessionKey).IsSessionValid == false)
 					{
-						VerboseTrace.WriteLine(this, "Found Terminal Services session which is no longer valid '{0}'", (entry.Key as WorkstationModeLocalMessageBoard.TerminalServicesSessionKey).ToString());
+						VerboseTrace.WriteLine(this, "Found Terminal Services session which is no longer valid '{0}'", entry.Key.ToString());
 						if (purgeCandidates == null)
 						{
 							purgeCandidates = new ArrayList();
@@ -503,31 +501,31 @@ namespace Sage.Messaging.Service
 				}
 
 				VerboseTrace.WriteLine(this, "Searching for new Terminal Services sessions");
-				IntPtr sessionInfos = System.IntPtr.Zero;
+				IntPtr sessionInfos = IntPtr.Zero;
 				uint sessionInfoCount = 0;
 				try
 				{
-					if (Wtsapi32.WTSEnumerateSessions(System.IntPtr.Zero, 0/*Reserved*/, 1/*Version*/, ref sessionInfos, ref sessionInfoCount))
+					if (Wtsapi32.WTSEnumerateSessions(IntPtr.Zero, 0/*Reserved*/, 1/*Version*/, ref sessionInfos, ref sessionInfoCount))
 					{
 						// Enumerate WtsSessionInfo structure results
 						long sessionInfoIndex = (long)sessionInfos;
 						for (int i = 0; i < sessionInfoCount; ++i)
 						{
-							WtsSessionInfo oneSessionInfo = (WtsSessionInfo)Marshal.PtrToStructure((System.IntPtr)sessionInfoIndex, typeof(WtsSessionInfo));
+							WtsSessionInfo oneSessionInfo = (WtsSessionInfo)Marshal.PtrToStructure((IntPtr)sessionInfoIndex, typeof(WtsSessionInfo));
 							sessionInfoIndex += Marshal.SizeOf(typeof(WtsSessionInfo));
 
 							// Do not store references to the console session or listener sessions
 							if (oneSessionInfo.SessionID != SafeWTSGetActiveConsoleSessionId() &&
 								oneSessionInfo.State != WtsConnectStateClass.WTSListen)
 							{
-								IntPtr resultPtr = System.IntPtr.Zero;
+								IntPtr resultPtr = IntPtr.Zero;
 								int bytesReturned = 0;
 								string userName = null;
 								try
 								{
 									bool querySessionInformation = Wtsapi32.WTSQuerySessionInformation
 										(
-											System.IntPtr.Zero,
+											IntPtr.Zero,
 											oneSessionInfo.SessionID,
 											WtsInfoClass.WTSUserName,
 											ref resultPtr,
@@ -550,10 +548,10 @@ namespace Sage.Messaging.Service
 								}
 								finally
 								{
-									if (resultPtr != System.IntPtr.Zero)
+									if (resultPtr != IntPtr.Zero)
 									{
 										Wtsapi32.WTSFreeMemory(resultPtr);
-										resultPtr = System.IntPtr.Zero;
+										resultPtr = IntPtr.Zero;
 									}
 								}
 							}
@@ -566,10 +564,10 @@ namespace Sage.Messaging.Service
 				}
 				finally
 				{
-					if (sessionInfos != System.IntPtr.Zero)
+					if (sessionInfos != IntPtr.Zero)
 					{
 						Wtsapi32.WTSFreeMemory(sessionInfos);
-						sessionInfos = System.IntPtr.Zero;
+						sessionInfos = IntPtr.Zero;
 					}
 				}
 			}
@@ -580,7 +578,7 @@ namespace Sage.Messaging.Service
 			uint eventFlags = 0;
 
 			VerboseTrace.WriteLine(this, "Begin WTSWaitSystemEvent(WTS_EVENT_LOGON | WTS_EVENT_LOGOFF)");
-			bool waitResult = Wtsapi32.WTSWaitSystemEvent(System.IntPtr.Zero, WtsEventLogoff | WtsEventLogon, out eventFlags);
+			bool waitResult = Wtsapi32.WTSWaitSystemEvent(IntPtr.Zero, WtsEventLogoff | WtsEventLogon, out eventFlags);
 			int win32Error = Marshal.GetLastWin32Error();
 			VerboseTrace.WriteLine(this, "End WTSWaitSystemEvent(WTS_EVENT_LOGON | WTS_EVENT_LOGOFF);  waitResult={0}, eventFlags={1}", waitResult, eventFlags);
 
@@ -606,7 +604,7 @@ namespace Sage.Messaging.Service
 		private void QueueUpWaitForTerminalServicesSystemEvent()
 		{
 			VerboseTrace.WriteLine(this, "queueing up WaitForLogonEvent");
-			System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(this.WaitForTerminalServicesSystemEvent));
+			ThreadPool.QueueUserWorkItem(new WaitCallback(this.WaitForTerminalServicesSystemEvent));
 		}
 
 		private static uint SafeWTSGetActiveConsoleSessionId()
